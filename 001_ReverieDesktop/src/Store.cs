@@ -26,6 +26,8 @@ public sealed class AppConfig
 
     // sk-* group tokens cached per group: group name -> key (also token id for mapping)
     public Dictionary<string, GroupToken> GroupTokens { get; set; } = new();
+
+    public List<GroupInfo> Catalog { get; set; } = new();
 }
 
 public sealed class GroupToken
@@ -93,6 +95,7 @@ public sealed class AppStore
                         WindowHeight = raw.WindowHeight,
                         WindowMaximized = raw.WindowMaximized,
                         GroupTokens = raw.GroupTokens ?? new(),
+                        Catalog = raw.Catalog ?? new(),
                     };
                 }
             }
@@ -124,6 +127,7 @@ public sealed class AppStore
                 WindowHeight = Config.WindowHeight,
                 WindowMaximized = Config.WindowMaximized,
                 GroupTokens = Config.GroupTokens,
+                Catalog = Config.Catalog,
             };
             var json = JsonSerializer.Serialize(raw, JsonOpts);
             // Writing to a sibling .tmp file and then moving it over the target means a crash
@@ -152,6 +156,7 @@ public sealed class AppStore
         public int WindowHeight { get; set; }
         public bool WindowMaximized { get; set; }
         public Dictionary<string, GroupToken>? GroupTokens { get; set; }
+        public List<GroupInfo>? Catalog { get; set; }
     }
 
     private static string Protect(string value)

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace ReverieDesktop;
@@ -41,4 +43,151 @@ public sealed class ToolDescriptor
     public bool NeedsApproval { get; init; }
     public Func<JsonObject, ToolContext, CancellationToken, Task<ToolResult>> Run { get; init; }
         = (_, _, _) => Task.FromResult(new ToolResult());
+}
+
+/// <summary>The tools the agent may call, and their OpenAI function schema.</summary>
+public static class Toolbox
+{
+    private const int MaxOutput = 30_000;
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    public static IReadOnlyList<ToolDescriptor> All { get; } = new[]
+    {
+        new ToolDescriptor
+        {
+            Name = "read",
+            Description = "Read a text file. Relative paths are resolved against the workspace. Lines are numbered; use offset (1-based line) and limit for large files.",
+            Parameters = Schema("""{"type":"object","properties":{"file_path":{"type":"string"},"offset":{"type":"integer"},"limit":{"type":"integer"}},"required":["file_path"]}"""),
+            Run = ReadAsync,
+        },
+        new ToolDescriptor
+        {
+            Name = "write",
+            Description = "Create or overwrite a file with the complete content. Folders are created as needed.",
+            Parameters = Schema("""{"type":"object","properties":{"file_path":{"type":"string"},"content":{"type":"string"}},"required":["file_path","content"]}"""),
+            Mutating = true,
+            NeedsApproval = true,
+            Run = WriteAsync,
+        },
+        new ToolDescriptor
+        {
+            Name = "edit",
+            Description = "Replace exactly one occurrence of old_string with new_string in a file. old_string must be unique in the file.",
+            Parameters = Schema("""{"type":"object","properties":{"file_path":{"type":"string"},"old_string":{"type":"string"},"new_string":{"type":"string"}},"required":["file_path","old_string","new_string"]}"""),
+            Mutating = true,
+            NeedsApproval = true,
+            Run = EditAsync,
+        },
+        new ToolDescriptor
+        {
+            Name = "bash",
+            Description = "Run a shell command in the workspace and return its output and exit code.",
+            Parameters = Schema("""{"type":"object","properties":{"command":{"type":"string"}},"required":["command"]}"""),
+            NeedsApproval = true,
+            Run = BashAsync,
+        },
+        new ToolDescriptor
+        {
+            Name = "todo",
+            Description = "Replace the task list shown to the user. status: pending | in_progress | completed.",
+            Parameters = Schema("""{"type":"object","properties":{"todos":{"type":"array","items":{"type":"object","properties":{"content":{"type":"string"},"status":{"type":"string","enum":["pending","in_progress","completed"]}},"required":["content","status"]}}},"required":["todos"]}"""),
+            Run = TodoAsync,
+        },
+    };
+
+    public static JsonArray SchemaFor(IEnumerable<ToolDescriptor> tools) => new(tools.Select(t => (JsonNode)new JsonObject
+    {
+        ["type"] = "function",
+        ["function"] = new JsonObject { ["name"] = t.Name, ["description"] = t.Description, ["parameters"] = t.Parameters.DeepClone() },
+    }).ToArray());
+
+    private static JsonObject Schema(string json) => JsonNode.Parse(json)!.AsObject();
+
+    private static string Str(JsonObject args, string name) => args[name] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
+
+    private static int Int(JsonObject args, string name, int fallback) => args[name] is JsonValue v && v.TryGetValue<int>(out var i) ? i : fallback;
+
+    private static string Resolve(ToolContext ctx, string path) => Path.GetFullPath(Path.Combine(ctx.Workspace, path));
+
+    private static async Task<ToolResult> ReadAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var path = Resolve(ctx, Str(args, "file_path"));
+        if (!File.Exists(path)) return ToolResult.Error($"File not found: {path}");
+        var lines = await File.ReadAllLinesAsync(path, ct);
+        var offset = Math.Max(1, Int(args, "offset", 1));
+        var sb = new StringBuilder();
+        foreach (var (line, i) in lines.Select((l, i) => (l, i)).Skip(offset - 1).Take(Math.Max(1, Int(args, "limit", 2000))))
+            sb.Append($"{i + 1,6}\t").AppendLine(line);
+        return new ToolResult { Content = sb.Length > 0 ? sb.ToString() : "(empty)", Meta = new() { ["path"] = path, ["lines"] = lines.Length } };
+    }
+
+    private static async Task<ToolResult> WriteAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var path = Resolve(ctx, Str(args, "file_path"));
+        var content = Str(args, "content");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        await File.WriteAllTextAsync(path, content, ct);
+        return new ToolResult { Content = $"Wrote {content.Length} characters to {path}", Meta = new() { ["path"] = path } };
+    }
+
+    private static async Task<ToolResult> EditAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var path = Resolve(ctx, Str(args, "file_path"));
+        var oldText = Str(args, "old_string");
+        if (!File.Exists(path)) return ToolResult.Error($"File not found: {path}");
+        var text = await File.ReadAllTextAsync(path, ct);
+        var at = oldText.Length == 0 ? -1 : text.IndexOf(oldText, StringComparison.Ordinal);
+        if (at < 0) return ToolResult.Error($"old_string not found in {path}");
+        if (text.IndexOf(oldText, at + 1, StringComparison.Ordinal) >= 0)
+            return ToolResult.Error($"old_string is not unique in {path}; include more surrounding context");
+        await File.WriteAllTextAsync(path, text[..at] + Str(args, "new_string") + text[(at + oldText.Length)..], ct);
+        return new ToolResult { Content = $"Edited {path}", Meta = new() { ["path"] = path } };
+    }
+
+    private static async Task<ToolResult> BashAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var gitBash = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Git", "bin", "bash.exe");
+        var (shell, flag) = !OperatingSystem.IsWindows() ? ("bash", "-c") : File.Exists(gitBash) ? (gitBash, "-c") : ("cmd.exe", "/c");
+        var psi = new ProcessStartInfo(shell)
+        {
+            WorkingDirectory = Directory.Exists(ctx.Workspace) ? ctx.Workspace : Environment.CurrentDirectory,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        psi.ArgumentList.Add(flag);
+        psi.ArgumentList.Add(Str(args, "command"));
+        using var process = Process.Start(psi)!;
+        var output = new StringBuilder();
+        void Collect(object _, DataReceivedEventArgs e) { if (e.Data != null) lock (output) output.AppendLine(e.Data); }
+        process.OutputDataReceived += Collect;
+        process.ErrorDataReceived += Collect;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        limit.CancelAfter(TimeSpan.FromMinutes(2));
+        try { await process.WaitForExitAsync(limit.Token); }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch { }
+            ct.ThrowIfCancellationRequested();
+            return ToolResult.Error($"Command timed out after 2 minutes and was stopped.\n{Cut(output.ToString())}");
+        }
+        process.WaitForExit();
+        var text = $"exit code: {process.ExitCode}\n{Cut(output.ToString())}";
+        return new ToolResult { Content = text, Ok = process.ExitCode == 0, Meta = new() { ["exitCode"] = process.ExitCode } };
+    }
+
+    private static Task<ToolResult> TodoAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var todos = (args["todos"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+            .Select(t => new Dictionary<string, object?> { ["content"] = Str(t, "content"), ["status"] = Str(t, "status") is { Length: > 0 } s ? s : "pending" })
+            .ToList();
+        ctx.SetTodos(todos);
+        return Task.FromResult(new ToolResult { Content = string.Join("\n", todos.Select(t => $"[{t["status"]}] {t["content"]}")) });
+    }
+
+    private static string Cut(string text) => text.Length > MaxOutput ? text[..MaxOutput] + "\n…(truncated)" : text;
 }
