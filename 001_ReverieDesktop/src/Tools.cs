@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 
 namespace ReverieDesktop;
@@ -94,6 +96,27 @@ public static class Toolbox
             Parameters = Schema("""{"type":"object","properties":{"todos":{"type":"array","items":{"type":"object","properties":{"content":{"type":"string"},"status":{"type":"string","enum":["pending","in_progress","completed"]}},"required":["content","status"]}}},"required":["todos"]}"""),
             Run = TodoAsync,
         },
+        new ToolDescriptor
+        {
+            Name = "search",
+            Description = "Search the web. Returns numbered results with title, address and snippet.",
+            Parameters = Schema("""{"type":"object","properties":{"query":{"type":"string"}},"required":["query"]}"""),
+            Run = SearchAsync,
+        },
+        new ToolDescriptor
+        {
+            Name = "fetch",
+            Description = "Read the text of several web pages in one call.",
+            Parameters = Schema("""{"type":"object","properties":{"urls":{"type":"array","items":{"type":"string"}}},"required":["urls"]}"""),
+            Run = FetchAsync,
+        },
+        new ToolDescriptor
+        {
+            Name = "github",
+            Description = "Search GitHub repositories or issues.",
+            Parameters = Schema("""{"type":"object","properties":{"query":{"type":"string"},"type":{"type":"string","enum":["repositories","issues"]}},"required":["query"]}"""),
+            Run = GithubAsync,
+        },
     };
 
     public static JsonArray SchemaFor(IEnumerable<ToolDescriptor> tools) => new(tools.Select(t => (JsonNode)new JsonObject
@@ -187,6 +210,73 @@ public static class Toolbox
             .ToList();
         ctx.SetTodos(todos);
         return Task.FromResult(new ToolResult { Content = string.Join("\n", todos.Select(t => $"[{t["status"]}] {t["content"]}")) });
+    }
+
+    private static string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;
+
+    private static string PlainText(string html) => WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", " ")).Trim();
+
+    private static async Task<ToolResult> SearchAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var url = Setting("REVERIE_SEARCH_URL", "https://html.duckduckgo.com/html/");
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"{url}?q={Uri.EscapeDataString(Str(args, "query"))}");
+        req.Headers.TryAddWithoutValidation("User-Agent", "Mozilla/5.0 ReverieDesktop/1.0");
+        using var res = await Http.SendAsync(req, ct);
+        res.EnsureSuccessStatusCode();
+        var html = await res.Content.ReadAsStringAsync(ct);
+        var links = Regex.Matches(html, @"<a[^>]*class=""[^""]*result__a[^""]*""[^>]*>([\s\S]*?)</a>");
+        var snippets = Regex.Matches(html, @"class=""[^""]*result__snippet[^""]*""[^>]*>([\s\S]*?)</(a|div|td)>");
+        var sb = new StringBuilder();
+        for (var i = 0; i < links.Count && i < 10; i++)
+        {
+            var href = WebUtility.HtmlDecode(Regex.Match(links[i].Value, @"href=""([^""]*)""").Groups[1].Value);
+            var target = Regex.Match(href, @"[?&]uddg=([^&]*)") is { Success: true } m ? Uri.UnescapeDataString(m.Groups[1].Value) : href;
+            sb.AppendLine($"{i + 1}. {PlainText(links[i].Groups[1].Value)}\n   {target}");
+            if (i < snippets.Count) sb.AppendLine($"   {PlainText(snippets[i].Groups[1].Value)}");
+        }
+        return new ToolResult { Content = sb.Length > 0 ? sb.ToString() : "No results.", Meta = new() { ["results"] = Math.Min(links.Count, 10) } };
+    }
+
+    private static async Task<ToolResult> FetchAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var urls = (args["urls"] as JsonArray ?? new JsonArray()).Select(u => u?.ToString() ?? "").Where(u => u.Length > 0).Take(8).ToList();
+        if (urls.Count == 0) return ToolResult.Error("urls is empty");
+        var pages = await Task.WhenAll(urls.Select(async url =>
+        {
+            try
+            {
+                using var req = new HttpRequestMessage(HttpMethod.Get, url);
+                req.Headers.TryAddWithoutValidation("User-Agent", "Mozilla/5.0 ReverieDesktop/1.0");
+                using var res = await Http.SendAsync(req, ct);
+                res.EnsureSuccessStatusCode();
+                var html = Regex.Replace(await res.Content.ReadAsStringAsync(ct), @"<(script|style|noscript|svg)[\s\S]*?</\1>|<!--[\s\S]*?-->", " ", RegexOptions.IgnoreCase);
+                var text = Regex.Replace(PlainText(html), @"\s+", " ");
+                return $"## {url}\n{(text.Length > 8000 ? text[..8000] + " …(truncated)" : text)}";
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+            {
+                return $"## {url}\nerror: {ex.Message}";
+            }
+        }));
+        return new ToolResult { Content = string.Join("\n\n", pages) };
+    }
+
+    private static async Task<ToolResult> GithubAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var type = Str(args, "type") == "issues" ? "issues" : "repositories";
+        var api = Setting("REVERIE_GITHUB_API", "https://api.github.com").TrimEnd('/');
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"{api}/search/{type}?q={Uri.EscapeDataString(Str(args, "query"))}&per_page=10");
+        req.Headers.TryAddWithoutValidation("User-Agent", "ReverieDesktop/1.0");
+        req.Headers.TryAddWithoutValidation("Accept", "application/vnd.github+json");
+        req.Headers.TryAddWithoutValidation("X-GitHub-Api-Version", "2022-11-28");
+        using var res = await Http.SendAsync(req, ct);
+        var body = await res.Content.ReadAsStringAsync(ct);
+        if (!res.IsSuccessStatusCode) return ToolResult.Error($"GitHub answered {(int)res.StatusCode}: {body[..Math.Min(body.Length, 300)]}");
+        var items = (JsonNode.Parse(body)?["items"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
+        var lines = items.Select((it, i) => type == "issues"
+            ? $"{i + 1}. {it["title"]} [{it["state"]}]\n   {it["html_url"]}"
+            : $"{i + 1}. {it["full_name"]} ★{it["stargazers_count"]}\n   {it["html_url"]}\n   {it["description"]}");
+        return new ToolResult { Content = items.Count > 0 ? string.Join("\n", lines) : "No results." };
     }
 
     private static string Cut(string text) => text.Length > MaxOutput ? text[..MaxOutput] + "\n…(truncated)" : text;
