@@ -10,6 +10,6 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        // net48 takes PerMonitorV2 from the DpiAwareness key in App.config.
     }
 }

@@ -74,7 +74,7 @@ internal static class Installer
         progress.Report((96, "注册卸载信息…"));
         // The running setup executable is copied in as uninstall.exe, and the same binary then
         // acts as the uninstaller through --uninstall.
-        var setupSelf = Environment.ProcessPath ?? Application.ExecutablePath;
+        var setupSelf = Application.ExecutablePath;
         // A failure to copy the uninstaller or write the registry entry does not fail the install.
         try
         {

@@ -102,7 +102,7 @@ public sealed class SetupForm : Form
         _browse.Click += (_, _) =>
         {
             // The dialog starts at whatever path is currently typed in the box.
-            using var dialog = new FolderBrowserDialog { SelectedPath = _pathBox.Text, UseDescriptionForTitle = true, Description = "选择安装位置" };
+            using var dialog = new FolderBrowserDialog { SelectedPath = _pathBox.Text, Description = "选择安装位置" };
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
                 _pathBox.Text = dialog.SelectedPath;
@@ -196,7 +196,7 @@ public sealed class SetupForm : Form
         // The clamp keeps the bar within its 0 to 100 range.
         var progress = new Progress<(int percent, string status)>(report =>
         {
-            _bar.Value = Math.Clamp(report.percent, 0, 100);
+            _bar.Value = Math.Min(Math.Max(report.percent, 0), 100);
             _status.Text = report.status;
         });
 

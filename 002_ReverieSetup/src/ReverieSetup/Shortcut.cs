@@ -14,7 +14,9 @@ internal static class Shortcut
 
         // Returns without a shortcut when the WScript.Shell COM class is not registered. Only the
         // directory creation above has happened by then.
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        Type? shellType;
+        try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { shellType = null; }
         if (shellType is null)
         {
             return;
