@@ -94,7 +94,8 @@ $("login").onsubmit = async (ev) => {
 };
 $("logout").onclick = async () => applyState(await api("/api/logout", {}));
 
-document.querySelectorAll("[data-window]").forEach((b) => (b.onclick = () => api("/api/window", { action: b.dataset.window })));
+// After "close" the program may end before it answers.
+document.querySelectorAll("[data-window]").forEach((b) => (b.onclick = () => api("/api/window", { action: b.dataset.window }).catch(() => {})));
 
 // ───────── workspace ─────────
 $("pick-folder").onclick = async () => {

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using BigGustave;
@@ -32,6 +33,8 @@ public sealed class ApiStub : IDisposable
         ["default"] = ("默认分组", 1, new[] { "stub:chat", "stub:strict", "stub:image" }),
         ["vip"] = ("高速分组", 2, new[] { "stub:chat-pro" }),
     };
+
+    private static readonly JsonSerializerOptions Readable = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private static readonly string[] OptionalFields = { "stream_options", "reasoning_effort", "tool_choice" };
 
@@ -120,7 +123,7 @@ public sealed class ApiStub : IDisposable
     }
 
     private static Task Write(HttpListenerContext ctx, (int Status, JsonNode Body) answer) =>
-        Send(ctx, answer.Status, "application/json", Encoding.UTF8.GetBytes(answer.Body.ToJsonString()));
+        Send(ctx, answer.Status, "application/json", Encoding.UTF8.GetBytes(answer.Body.ToJsonString(Readable)));
 
     private static async Task Send(HttpListenerContext ctx, int status, string type, byte[] bytes)
     {
@@ -280,7 +283,7 @@ public sealed class ApiStub : IDisposable
                 ["choices"] = usageField is null ? new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = finishReason }) : new JsonArray(),
             };
             if (usageField is not null) chunk["usage"] = usageField;
-            await output.WriteAsync(Encoding.UTF8.GetBytes("data: " + chunk.ToJsonString() + "\n\n"));
+            await output.WriteAsync(Encoding.UTF8.GetBytes("data: " + chunk.ToJsonString(Readable) + "\n\n"));
             await output.FlushAsync();
         }
         await Chunk(new JsonObject { ["role"] = "assistant", ["content"] = "" });
@@ -341,7 +344,7 @@ public sealed class ApiStub : IDisposable
                     var isArray = schema?["properties"]?[first]?["type"]?.ToString() == "array";
                     args = rest.Length == 0 ? new JsonObject() : new JsonObject { [first] = isArray ? new JsonArray(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => (JsonNode)s).ToArray()) : rest };
                 }
-                calls.Add(("call_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant(), name, args.ToJsonString()));
+                calls.Add(("call_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant(), name, args.ToJsonString(Readable)));
             }
             content = calls.Count > 0 ? "" : $"收到：{text}";
         }
