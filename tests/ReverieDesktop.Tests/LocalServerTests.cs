@@ -81,7 +81,7 @@ public class LocalServerTests
     }
 
     [Fact]
-    public async Task Folder_listing_shows_visible_subfolders_and_parent()
+    public async Task Folder_listing_shows_visible_subfolders_and_the_picker_sets_the_workspace()
     {
         using var d = new Desktop();
         var dir = Directory.CreateTempSubdirectory("reverie-fs").FullName;
@@ -94,15 +94,24 @@ public class LocalServerTests
         Assert.Equal(Path.GetDirectoryName(dir), (string?)list["parent"]);
         var dirs = list["dirs"]!.AsArray().Select(x => ((string)x!["name"]!, (bool)x["hasChildren"]!)).ToList();
         Assert.Equal(new[] { ("a", false), ("b", true) }, dirs);
+
+        // The host's native picker, when it has one, sets the workspace.
+        d.Service.FolderPicker = () => dir;
+        Assert.Equal(dir, (string?)(await d.Post("api/pick-folder", new { }))["state"]!["workspace"]);
     }
 
     [Fact]
-    public async Task Window_actions_reach_the_host()
+    public async Task Program_prints_its_address_serves_the_page_and_api_and_ends_on_close()
     {
-        using var d = new Desktop();
-        var seen = new List<string>();
-        d.Server.WindowAction = seen.Add;
-        await d.Post("api/window", new { action = "close" });
-        Assert.Equal(new[] { "close" }, seen);
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = TempHome.Dir };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ReverieDesktop.dll"));
+        using var program = System.Diagnostics.Process.Start(psi)!;
+        var address = await program.StandardOutput.ReadLineAsync();
+        Assert.Matches(@"^http://127\.0\.0\.1:\d+/$", address);
+        using var http = new HttpClient { BaseAddress = new Uri(address!) };
+        Assert.Contains("ReverieDesktop", await http.GetStringAsync("/"));
+        Assert.StartsWith("[", await http.GetStringAsync("api/sessions"));
+        await http.PostAsync("api/window", new StringContent("""{"action":"close"}"""));
+        Assert.True(program.WaitForExit(10_000));
     }
 }
