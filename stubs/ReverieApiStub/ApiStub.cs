@@ -38,7 +38,7 @@ public sealed class ApiStub : IDisposable
 
     private static readonly string[] OptionalFields = { "stream_options", "reasoning_effort", "tool_choice" };
 
-    private readonly HttpListener _listener = new();
+    private HttpListener _listener = new();
     private readonly object _gate = new();
     private readonly Dictionary<string, Account> _accounts = new();
     private readonly Dictionary<string, (Account Owner, DateTime Expires)> _access = new();
@@ -58,15 +58,24 @@ public sealed class ApiStub : IDisposable
             var i = u.IndexOf(':');
             if (i > 0) _accounts[u[..i]] = new Account { Id = _accounts.Count + 1, Name = u[..i], Password = u[(i + 1)..] };
         }
-        if (port == 0)
+        // Without a port, a free one is taken; one that was only just freed may still be registered
+        // by a closed listener, so another is tried (a failed listener cannot be started again).
+        for (var attempt = 0; ; attempt++)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var chosen = port;
+            if (chosen == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                chosen = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            BaseUrl = $"http://127.0.0.1:{chosen}";
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(BaseUrl + "/");
+            try { _listener.Start(); break; }
+            catch (HttpListenerException) when (port == 0 && attempt < 5) { }
         }
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
         _data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!.AsObject();
     }
 
@@ -74,12 +83,13 @@ public sealed class ApiStub : IDisposable
     {
         var port = 0;
         var users = new List<string>();
+        string? ttl = null;
         for (var i = 0; i + 1 < args.Length; i++)
         {
             if (args[i] == "--port") port = int.Parse(args[++i]);
             else if (args[i] == "--user") users.Add(args[++i]);
+            else if (args[i] == "--token-ttl") ttl = args[++i];
         }
-        var ttl = args.SkipWhile(a => a != "--token-ttl").Skip(1).FirstOrDefault();
         using var stub = new ApiStub(users, port);
         if (ttl != null) stub.AccessTokenLifetime = TimeSpan.FromSeconds(int.Parse(ttl));
         stub.Start();
@@ -89,7 +99,6 @@ public sealed class ApiStub : IDisposable
 
     public void Start()
     {
-        _listener.Start();
         _ = Task.Run(async () =>
         {
             while (_listener.IsListening)
