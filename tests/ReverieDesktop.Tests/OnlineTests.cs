@@ -162,7 +162,8 @@ public class OnlineTests
         var client = new NewApiClient(server.BaseUrl, "t");
         var e500 = await Assert.ThrowsAsync<ApiException>(() => client.StatusAsync());
         Assert.Equal(("boom", 500), (e500.Message, e500.Status));
-        Assert.Equal(429, (await Assert.ThrowsAsync<ApiException>(() => client.SelfAsync())).Status);
+        var limited = await Assert.ThrowsAsync<ApiException>(() => client.SelfAsync());
+        Assert.Equal(("请求过于频繁，已被服务器限流，请稍后再试", 429), (limited.Message, limited.Status));
         var unsuccessful = await Assert.ThrowsAsync<ApiException>(() => client.GroupsAsync());
         Assert.Equal(("无权访问", 0), (unsuccessful.Message, unsuccessful.Status));
         Assert.Equal("Bad Gateway", (await Assert.ThrowsAsync<ApiException>(() => client.TokensAsync())).Message);
