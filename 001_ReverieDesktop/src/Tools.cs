@@ -216,14 +216,19 @@ public static class Toolbox
 
     private static string PlainText(string html) => WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", " ")).Trim();
 
-    private static async Task<ToolResult> SearchAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    private static async Task<string> GetPageAsync(string url, CancellationToken ct)
     {
-        var url = Setting("REVERIE_SEARCH_URL", "https://html.duckduckgo.com/html/");
-        using var req = new HttpRequestMessage(HttpMethod.Get, $"{url}?q={Uri.EscapeDataString(Str(args, "query"))}");
+        using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.TryAddWithoutValidation("User-Agent", "Mozilla/5.0 ReverieDesktop/1.0");
         using var res = await Http.SendAsync(req, ct);
         res.EnsureSuccessStatusCode();
-        var html = await res.Content.ReadAsStringAsync(ct);
+        return await res.Content.ReadAsStringAsync(ct);
+    }
+
+    private static async Task<ToolResult> SearchAsync(JsonObject args, ToolContext ctx, CancellationToken ct)
+    {
+        var url = Setting("REVERIE_SEARCH_URL", "https://html.duckduckgo.com/html/");
+        var html = await GetPageAsync($"{url}?q={Uri.EscapeDataString(Str(args, "query"))}", ct);
         var links = Regex.Matches(html, @"<a[^>]*class=""[^""]*result__a[^""]*""[^>]*>([\s\S]*?)</a>");
         var snippets = Regex.Matches(html, @"class=""[^""]*result__snippet[^""]*""[^>]*>([\s\S]*?)</(a|div|td)>");
         var sb = new StringBuilder();
@@ -245,11 +250,7 @@ public static class Toolbox
         {
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Get, url);
-                req.Headers.TryAddWithoutValidation("User-Agent", "Mozilla/5.0 ReverieDesktop/1.0");
-                using var res = await Http.SendAsync(req, ct);
-                res.EnsureSuccessStatusCode();
-                var html = Regex.Replace(await res.Content.ReadAsStringAsync(ct), @"<(script|style|noscript|svg)[\s\S]*?</\1>|<!--[\s\S]*?-->", " ", RegexOptions.IgnoreCase);
+                var html = Regex.Replace(await GetPageAsync(url, ct), @"<(script|style|noscript|svg)[\s\S]*?</\1>|<!--[\s\S]*?-->", " ", RegexOptions.IgnoreCase);
                 var text = Regex.Replace(PlainText(html), @"\s+", " ");
                 return $"## {url}\n{(text.Length > 8000 ? text[..8000] + " …(truncated)" : text)}";
             }
