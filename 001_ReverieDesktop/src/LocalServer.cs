@@ -17,7 +17,7 @@ namespace ReverieDesktop;
 /// </summary>
 public sealed class LocalServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private HttpListener _listener = new();
     private readonly AppService _service;
     private readonly string _root;
     private CancellationTokenSource? _cts;
@@ -37,12 +37,11 @@ public sealed class LocalServer : IDisposable
         for (var attempt = 0; attempt < 20; attempt++)
         {
             // This tries up to 20 random ports in the range 41900 to 45899; the 20th failure
-            // rethrows. Prefixes are cleared on each try so a port that failed does not linger in
-            // the list.
+            // rethrows. Each try uses a new listener, because one whose Start failed is disposed.
             var port = Random.Shared.Next(41900, 45900);
             try
             {
-                _listener.Prefixes.Clear();
+                _listener = new HttpListener();
                 _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
                 _listener.Start();
                 Port = port;

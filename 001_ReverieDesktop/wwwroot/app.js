@@ -260,6 +260,8 @@ function setRunning(on) {
   running = on;
   $("send").disabled = on;
   $("stop").disabled = !on;
+  $("new-session").disabled = on;
+  $("sessions").classList.toggle("busy", on);
 }
 
 $("composer").onsubmit = async (ev) => {

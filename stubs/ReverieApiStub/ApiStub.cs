@@ -44,7 +44,6 @@ public sealed class ApiStub : IDisposable
     private readonly Dictionary<string, (Account Owner, DateTime Expires)> _access = new();
     private readonly Dictionary<string, Account> _refresh = new();
     private readonly List<ApiToken> _tokens = new();
-    private readonly Dictionary<string, byte[]> _files = new();
     private readonly JsonObject _data;
 
     public string BaseUrl { get; }
@@ -178,7 +177,7 @@ public sealed class ApiStub : IDisposable
         lock (_gate)
         {
             if (path == "/api/status")
-                return Ok(new JsonObject { ["system_name"] = "Reverie API (stand-in)", ["quota_per_unit"] = 500_000, ["usd_exchange_rate"] = 7.3, ["price"] = 7.3 });
+                return Ok(new JsonObject { ["system_name"] = "Reverie API (stand-in)", ["quota_per_unit"] = 1_000_000, ["usd_exchange_rate"] = 7.1, ["price"] = 2.5 });
             if (path == "/api/user/login")
             {
                 var name = body["username"]?.ToString() ?? "";
@@ -355,7 +354,7 @@ public sealed class ApiStub : IDisposable
                 }
                 calls.Add(("call_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant(), name, args.ToJsonString(Readable)));
             }
-            content = calls.Count > 0 ? "" : $"收到：{text}";
+            content = calls.Count > 0 ? "" : $"收到：{text.ReplaceLineEndings(" ")}";
         }
         var reasoning = effort is null ? "" : $"（推理强度 {effort}）上一条消息有 {text.Length} 个字符，{(calls.Count > 0 ? $"需要调用 {calls.Count} 个工具" : "直接回答")}。";
         return (reasoning, content, calls);
@@ -378,25 +377,14 @@ public sealed class ApiStub : IDisposable
                 png.SetPixel((byte)(hash[0] ^ b), (byte)(hash[1] + y * 255 / height), (byte)(hash[2] ^ (b * 7)), x, y);
         }
         var image = png.Save();
-        JsonObject item;
-        if (body["response_format"]?.ToString() == "b64_json") item = new JsonObject { ["b64_json"] = Convert.ToBase64String(image) };
-        else
-        {
-            var name = NewSecret("img-") + ".png";
-            lock (_gate) _files[name] = image;
-            item = new JsonObject { ["url"] = $"{BaseUrl}/files/{name}" };
-        }
+        var item = new JsonObject { ["b64_json"] = Convert.ToBase64String(image) };
         await Write(ctx, (200, new JsonObject { ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["data"] = new JsonArray(item) }));
     }
 
-    /// <summary>Generated image files, the web search page with the pages it finds, and GitHub-shaped search.</summary>
+    /// <summary>The web search page with the pages it finds, and GitHub-shaped search.</summary>
     private async Task WebAsync(HttpListenerContext ctx, string path)
     {
         var query = ctx.Request.QueryString["q"] ?? "";
-        byte[]? file;
-        lock (_gate) _files.TryGetValue(path.Replace("/files/", ""), out file);
-        if (path.StartsWith("/files/") && file is not null) { await Send(ctx, 200, "image/png", file); return; }
-
         var pages = _data["pages"]!.AsArray().OfType<JsonObject>().ToList();
         if (path == "/html/")
         {
@@ -420,7 +408,6 @@ public sealed class ApiStub : IDisposable
         }
         if (path is "/search/repositories" or "/search/issues")
         {
-            if (string.IsNullOrEmpty(ctx.Request.UserAgent)) { await Write(ctx, (403, new JsonObject { ["message"] = "Request forbidden by administrative rules. Please make sure your request has a User-Agent header" })); return; }
             var kind = path == "/search/issues" ? "issues" : "repositories";
             var items = Match(_data[kind]!.AsArray().OfType<JsonObject>().ToList(), query, "full_name", "title", "description", "body")
                 .Select(i => i.DeepClone()).ToArray();

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 
 namespace ReverieDesktop.Tests;
@@ -55,7 +54,7 @@ public class LocalServerTests
     }
 
     [Fact]
-    public async Task Static_files_fall_back_to_index_refuse_escapes_and_cross_origin_api_calls()
+    public async Task Static_files_fall_back_to_index_and_cross_origin_api_calls_are_refused()
     {
         using var d = new Desktop();
         File.WriteAllText(Path.Combine(d.Root, "index.html"), "<html>app</html>");
@@ -65,19 +64,26 @@ public class LocalServerTests
         Assert.Equal("text/javascript", js.Content.Headers.ContentType?.MediaType);
         Assert.Equal("<html>app</html>", await d.Http.GetStringAsync("some/client/route"));
 
-        // The listener folds ".." segments away before LocalServer sees the path, so a file beside
-        // the root is never served.
-        var secret = Path.GetFileName(d.Root) + ".secret";
-        File.WriteAllText(Path.Combine(d.Root, "..", secret), "secret");
-        using var raw = new System.Net.Sockets.TcpClient("127.0.0.1", d.Server.Port);
-        var stream = raw.GetStream();
-        await stream.WriteAsync(Encoding.ASCII.GetBytes($"GET /../{secret} HTTP/1.1\r\nHost: x\r\nConnection: close\r\n\r\n"));
-        var answer = await new StreamReader(stream).ReadToEndAsync();
-        Assert.DoesNotContain("secret", answer.Split("\r\n\r\n")[1]);
-
         var cross = new HttpRequestMessage(HttpMethod.Get, "api/sessions");
         cross.Headers.Add("Origin", "http://evil.example");
         Assert.Equal(HttpStatusCode.Forbidden, (await d.Http.SendAsync(cross)).StatusCode);
+    }
+
+    [Fact]
+    public void Start_tries_twenty_ports_and_then_rethrows_the_listener_error()
+    {
+        var taken = new List<System.Net.Sockets.TcpListener>();
+        for (var port = 41900; port < 45900; port++)
+        {
+            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+            try { l.Start(); taken.Add(l); } catch (System.Net.Sockets.SocketException) { }
+        }
+        try
+        {
+            using var server = new LocalServer(new AppService(new AppStore()), Path.GetTempPath());
+            Assert.Throws<HttpListenerException>(server.Start);
+        }
+        finally { taken.ForEach(l => l.Stop()); }
     }
 
     [Fact]

@@ -133,8 +133,8 @@ public class OnlineTests
     {
         using var o = new Online();
         var d = o.Desktop;
-        var plan = await d.Post("api/image/plan", new { request = "a red fox in snow", imageModel = "stub:image" });
-        Assert.Contains("a red fox in snow", (string?)plan["prompt"]);
+        var plan = await d.Post("api/image/plan", new { request = "橘猫", imageModel = "stub:image" });
+        Assert.Contains("橘猫", (string?)plan["prompt"]);
 
         var id = await d.NewSession();
         var made = await d.Post("api/image/generate", new { sessionId = id, request = "狐狸", prompt = "a red fox", imageModel = "stub:image", size = "64x32" });

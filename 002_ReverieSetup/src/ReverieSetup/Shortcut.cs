@@ -12,11 +12,18 @@ internal static class Shortcut
             Directory.CreateDirectory(dir);
         }
 
-        // Returns without a shortcut when the WScript.Shell COM class is not registered. Only the
-        // directory creation above has happened by then.
+        // Returns without a shortcut when the WScript.Shell COM class is not registered, or when
+        // COM is not implemented at all (Mono). Only the directory creation above has happened by
+        // then.
         Type? shellType;
-        try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
-        catch (NotImplementedException) { shellType = null; }
+        try
+        {
+            shellType = Type.GetTypeFromProgID("WScript.Shell");
+        }
+        catch (NotImplementedException)
+        {
+            shellType = null;
+        }
         if (shellType is null)
         {
             return;
