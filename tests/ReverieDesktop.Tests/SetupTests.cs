@@ -66,11 +66,11 @@ public class SetupTests
         Assert.True(done());
     }
 
-    /// <summary>Mono gives each control an X window named by its text; this clicks the one whose name matches.</summary>
+    /// <summary>Mono gives each control an X window named by its text; this clicks the one whose name matches, once it is shown.</summary>
     private static void Click(string name)
     {
         var window = "";
-        Until(() => (window = Xdo("search", "--name", name).Split('\n')[0]).Length > 0);
+        Until(() => (window = Xdo("search", "--onlyvisible", "--name", name).Split('\n')[0]).Length > 0);
         Xdo("mousemove", "--window", window, "10", "10", "click", "1");
     }
 
