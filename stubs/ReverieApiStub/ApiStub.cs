@@ -38,7 +38,7 @@ public sealed class ApiStub : IDisposable
 
     private static readonly string[] OptionalFields = { "stream_options", "reasoning_effort", "tool_choice" };
 
-    private HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly object _gate = new();
     private readonly Dictionary<string, Account> _accounts = new();
     private readonly Dictionary<string, (Account Owner, DateTime Expires)> _access = new();

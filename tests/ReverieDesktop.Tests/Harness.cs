@@ -137,4 +137,8 @@ internal static class Events
     public static string Text(this List<JsonObject> events, string type = "text") => string.Concat(events.OfType(type).Select(e => (string?)e["delta"]));
 
     public static string Json(object o) => JsonSerializer.Serialize(o);
+
+    /// <summary>Runs one of Toolbox.All with its arguments as JSON, as AgentLoop hands them over.</summary>
+    public static Task<ToolResult> RunTool(string tool, object args, string workspace = "") =>
+        Toolbox.All.Single(t => t.Name == tool).Run(JsonNode.Parse(Json(args))!.AsObject(), new ToolContext { Workspace = workspace }, default);
 }

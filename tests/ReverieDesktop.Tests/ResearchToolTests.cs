@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using ReverieApiStub;
 
 namespace ReverieDesktop.Tests;
@@ -16,8 +15,7 @@ public class ResearchToolTests : IDisposable
 
     public void Dispose() => _stub.Dispose();
 
-    private static Task<ToolResult> Run(string tool, object args) =>
-        Toolbox.All.Single(t => t.Name == tool).Run(JsonNode.Parse(Events.Json(args))!.AsObject(), new ToolContext(), CancellationToken.None);
+    private static Task<ToolResult> Run(string tool, object args) => Events.RunTool(tool, args);
 
     [Fact]
     public async Task Search_lists_titles_target_addresses_and_snippets()

@@ -62,8 +62,9 @@ public class SetupTests
 
     private static void Until(Func<bool> done)
     {
-        for (var i = 0; i < 600 && !done(); i++) Thread.Sleep(100);
-        Assert.True(done());
+        var ok = false;
+        for (var i = 0; i < 600 && !(ok = done()); i++) Thread.Sleep(100);
+        Assert.True(ok);
     }
 
     /// <summary>Mono gives each control an X window named by its text; this clicks the one whose name matches, once it is shown.</summary>

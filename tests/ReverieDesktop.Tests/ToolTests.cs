@@ -1,13 +1,10 @@
-using System.Text.Json.Nodes;
-
 namespace ReverieDesktop.Tests;
 
 public class ToolTests
 {
     private readonly string _ws = Directory.CreateTempSubdirectory("reverie-ws").FullName;
 
-    private Task<ToolResult> Run(string tool, object args) =>
-        Toolbox.All.Single(t => t.Name == tool).Run(JsonNode.Parse(Events.Json(args))!.AsObject(), new ToolContext { Workspace = _ws }, default);
+    private Task<ToolResult> Run(string tool, object args) => Events.RunTool(tool, args, _ws);
 
     [Fact]
     public async Task Read_numbers_lines_from_a_relative_path_with_offset_and_limit()
