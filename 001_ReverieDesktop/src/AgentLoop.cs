@@ -208,13 +208,18 @@ public static class AgentLoop
 
             foreach (var call in calls)
             {
-                ct.ThrowIfCancellationRequested();
                 var descriptor = tools.FirstOrDefault(t => t.Name == call.Name);
                 var args = ParseArgs(call.Arguments);
                 emit(new Dictionary<string, object?> { ["type"] = "tool-start", ["id"] = call.Id, ["name"] = call.Name, ["args"] = call.Arguments });
 
                 ToolResult result;
-                if (descriptor == null)
+                // After a stop each remaining call still gets a result, so no stored tool call is
+                // left unanswered.
+                if (ct.IsCancellationRequested)
+                {
+                    result = ToolResult.Error("The user stopped the run.");
+                }
+                else if (descriptor == null)
                 {
                     result = ToolResult.Error($"Unknown tool: {call.Name}");
                 }
@@ -251,7 +256,7 @@ public static class AgentLoop
                             RequestPermission = run.Permission,
                         };
                         try { result = await descriptor.Run(args, toolCtx, ct); }
-                        catch (OperationCanceledException) { throw; }
+                        catch (OperationCanceledException) when (ct.IsCancellationRequested) { result = ToolResult.Error("The user stopped the run."); }
                         catch (Exception ex) { result = ToolResult.Error($"{call.Name} failed: {ex.Message}"); }
                     }
                 }
@@ -276,6 +281,7 @@ public static class AgentLoop
                 emit(new Dictionary<string, object?> { ["type"] = "tool-result", ["id"] = call.Id, ["name"] = call.Name, ["ok"] = result.Ok, ["output"] = preview, ["meta"] = result.Meta });
             }
 
+            ct.ThrowIfCancellationRequested();
             if (step == MaxSteps)
                 emit(new Dictionary<string, object?> { ["type"] = "status", ["text"] = "已达到最大步数，任务可能未完成" });
         }

@@ -87,12 +87,13 @@ public sealed class NewApiClient : IDisposable
     private async Task<JsonNode?> SendAsync(string path, HttpMethod method, string? token = null,
         object? body = null, CancellationToken ct = default)
     {
+        using var req = Build(path, method, token, body);
         HttpResponseMessage res;
         try
         {
-            res = await Http.SendAsync(Build(path, method, token, body), ct).ConfigureAwait(false);
+            res = await Http.SendAsync(req, ct).ConfigureAwait(false);
         }
-        catch (TaskCanceledException)
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             throw new ApiException("请求超时，请检查服务器地址与网络");
         }
@@ -100,6 +101,7 @@ public sealed class NewApiClient : IDisposable
         {
             throw new ApiException("无法连接服务器：" + e.Message);
         }
+        using var _ = res;
 
         // Captures any rotated refresh cookie before the status is checked, so a new value sent
         // with an error response is still kept.
@@ -312,6 +314,7 @@ public sealed class NewApiClient : IDisposable
         {
             throw new ApiException("无法连接模型服务：" + e.Message);
         }
+        using var _ = res;
 
         if (!res.IsSuccessStatusCode)
         {
@@ -352,7 +355,7 @@ public sealed class NewApiClient : IDisposable
                     // ends.
                     onData(doc.RootElement.Clone());
                 }
-                catch { }
+                catch (JsonException) { }
             }
         }
         else
@@ -446,7 +449,8 @@ public sealed class NewApiClient : IDisposable
         throw new ApiException(second.Error.Length > 0 ? second.Error : first.Error);
     }
 
-    public void Dispose() => Http.Dispose();
+    // The shared HttpClient lives as long as the process; an instance holds nothing of its own.
+    public void Dispose() { }
 
     // ---------- JSON 读取辅助 ----------
     private static string? Str(JsonNode? node)

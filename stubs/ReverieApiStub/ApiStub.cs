@@ -254,6 +254,13 @@ public sealed class ApiStub : IDisposable
             return;
         }
         var messages = (body["messages"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
+        // As the real API does, a tool call that no tool message answers is refused.
+        var answered = messages.Select(m => m["tool_call_id"]?.ToString()).ToHashSet();
+        if (messages.SelectMany(m => m["tool_calls"] as JsonArray ?? new JsonArray()).Select(c => c?["id"]?.ToString()).FirstOrDefault(id => !answered.Contains(id)) is { } unanswered)
+        {
+            await Write(ctx, OpenAiError(400, $"tool_call {unanswered} has no tool message"));
+            return;
+        }
         var (reasoning, content, calls) = Think(messages, body["tools"] as JsonArray, body["reasoning_effort"]?.ToString());
         var promptTokens = messages.Sum(m => m["content"]?.ToString().Length ?? 0) / 4 + 1;
         var completionTokens = (reasoning.Length + content.Length + calls.Sum(c => c.Args.Length)) / 4 + 1;

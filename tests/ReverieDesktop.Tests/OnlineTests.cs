@@ -109,6 +109,8 @@ public class OnlineTests
         });
         Assert.True((bool)events.Last()["cancelled"]!);
         Assert.False(d.Service.IsRunning(id));
+        // The stopped call has its result stored, so the session can go on.
+        Assert.Null((await d.Chat(id, "go on")).OfType("done").Single()["error"]);
     }
 
     [Fact]
@@ -159,6 +161,8 @@ public class OnlineTests
             ["/api/user/self/groups"] = (200, """{"success":false,"message":"无权访问"}"""),
             ["/api/token/"] = (502, "Bad Gateway"),
         });
+        // Disposing one client leaves the shared connections to every other client.
+        new NewApiClient(server.BaseUrl).Dispose();
         var client = new NewApiClient(server.BaseUrl, "t");
         var e500 = await Assert.ThrowsAsync<ApiException>(() => client.StatusAsync());
         Assert.Equal(("boom", 500), (e500.Message, e500.Status));

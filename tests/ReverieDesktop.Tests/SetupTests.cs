@@ -119,6 +119,9 @@ public class SetupTests
         Setup("--silent", "--dir", target, "--no-desktop");
         using var uninstall = Start(Path.Combine(target, "uninstall.exe"), "--uninstall");
         Click("^Yes$");
+        // However long the closing message stays open, nothing is deleted while uninstall.exe runs.
+        Thread.Sleep(3000);
+        Assert.True(Directory.Exists(target));
         Click("^OK$");
         Assert.True(uninstall.WaitForExit(30000));
         Assert.DoesNotContain("ReverieDesktop", Registry);

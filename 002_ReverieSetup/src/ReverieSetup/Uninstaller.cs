@@ -31,6 +31,10 @@ internal static class Uninstaller
         {
         }
 
+        // The message comes before the delete is started, so the wait below begins only once it is
+        // closed. It is shown even if a step fails, because every step swallows its errors.
+        MessageBox.Show("ReverieDesktop 已卸载。", "ReverieDesktop", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
         // 自删除：启动一个独立 cmd，稍候删除整个安装目录（包括自身）。
         try
         {
@@ -46,9 +50,5 @@ internal static class Uninstaller
         catch
         {
         }
-
-        // This message is shown even if the delete could not be started, because every step above
-        // swallows its errors.
-        MessageBox.Show("ReverieDesktop 已卸载。", "ReverieDesktop", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 }
