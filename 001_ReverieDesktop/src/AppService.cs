@@ -119,7 +119,7 @@ public sealed class AppService
         foreach (var (name, meta) in groups)
         {
             var previous = Store.Config.Catalog.FirstOrDefault(c => c.Name == name);
-            var gi = new GroupInfo { Name = name, Desc = meta.Item1, Ratio = meta.Item2 };
+            var gi = new GroupInfo { Name = name, Desc = meta.Desc, Ratio = meta.Ratio };
             try
             {
                 // 每个分组复用服务器上的令牌，并拉取完整 Key
@@ -418,7 +418,7 @@ public sealed class AppService
     {
         if (string.IsNullOrWhiteSpace(raw)) return "";
         var s = raw.Replace("\r", "").Trim();
-        var fence = System.Text.RegularExpressions.Regex.Match(s, @"```[a-zA-Z]*\s*([\s\S]*?)```");
+        var fence = Regex.Match(s, @"```[a-zA-Z]*\s*([\s\S]*?)```");
         // A fenced block is used only if its inner text is longer than 20 characters, so tiny code
         // fences do not replace the whole reply.
         if (fence.Success && fence.Groups[1].Value.Trim().Length > 20) s = fence.Groups[1].Value.Trim();
@@ -428,7 +428,7 @@ public sealed class AppService
             .Select(l => l.Trim('*', '`', '"', '“', '”', ' '))
             .Where(l => l.Length > 0)
             .Where(l => !l.StartsWith("#"))
-            .Where(l => !System.Text.RegularExpressions.Regex.IsMatch(l, @"^(中文|英文)?提示词|^Prompt|^Negative|^可直接|^以下是|^说明|^注"))
+            .Where(l => !Regex.IsMatch(l, @"^(中文|英文)?提示词|^Prompt|^Negative|^可直接|^以下是|^说明|^注"))
             .ToList();
         // If every line was filtered out, the cleaned text before line filtering is returned.
         if (lines.Count == 0) return s;
@@ -504,11 +504,7 @@ public sealed class AppService
         return msg;
     }
 
-    public List<JsonObject> UsageRows()
-    {
-        var rows = new List<JsonObject>();
-        return rows;
-    }
+    public List<JsonObject> UsageRows() => new();
 
     public DateTime LastRefresh => _lastRefresh;
 }

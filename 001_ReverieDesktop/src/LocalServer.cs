@@ -202,14 +202,14 @@ public sealed class LocalServer : IDisposable
                         var body = await BodyAsync(ctx);
                         // The workspace comes from the body, or from the config when it is missing
                         // or empty. Model and mode always come from the current config.
-                        var sessionBody = new Session
+                        var session = new Session
                         {
                             Workspace = string.IsNullOrEmpty(body?["workspace"]?.ToString()) ? _service.Store.Config.Workspace : body!["workspace"]!.ToString(),
                             Model = _service.Store.Config.Model,
                             Mode = _service.Store.Config.Mode,
                         };
-                        _service.Store.SaveSession(sessionBody);
-                        await JsonAsync(ctx, sessionBody);
+                        _service.Store.SaveSession(session);
+                        await JsonAsync(ctx, session);
                     }
                     else
                     {
@@ -239,8 +239,8 @@ public sealed class LocalServer : IDisposable
                 {
                     var body = await BodyAsync(ctx);
                     var requestPrompt = body?["request"]?.ToString() ?? "";
-                    var plannerModelId = body?["imageModel"]?.ToString() ?? "";
-                    var prompt = await _service.PlanImagePromptAsync(requestPrompt, plannerModelId).ConfigureAwait(false);
+                    var imageModel = body?["imageModel"]?.ToString() ?? "";
+                    var prompt = await _service.PlanImagePromptAsync(requestPrompt, imageModel).ConfigureAwait(false);
                     await JsonAsync(ctx, new { prompt });
                     return;
                 }
