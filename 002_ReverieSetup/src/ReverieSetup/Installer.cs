@@ -58,7 +58,7 @@ internal static class Installer
             }
         }
 
-        var exe = Path.Combine(target, "ReverieDesktop.exe");
+        var exe = Path.Combine(target, Program.AppExe);
 
         progress.Report((92, "创建快捷方式…"));
         if (desktop)
@@ -110,7 +110,7 @@ internal static class Installer
                 return;
             }
 
-            key.SetValue("DisplayName", "ReverieDesktop");
+            key.SetValue("DisplayName", Program.AppName);
             key.SetValue("DisplayVersion", Program.Version);
             key.SetValue("Publisher", Program.Publisher);
             key.SetValue("InstallLocation", target);
